@@ -1,0 +1,28 @@
+using API.Interfaces;
+using Newtonsoft.Json;
+using System.Collections.Generic;
+
+namespace API.Services.Payload
+{
+    /// <summary>
+    /// Event for when users are removed from a group.
+    /// </summary>
+    public class GroupRemoveUsers : IMessagePayload
+    {
+        /// <summary>
+        /// The group id where users got removed
+        /// </summary>
+        public string GroupId { get; set; }
+
+        /// <summary>
+        /// List of all user ids that were removed
+        /// </summary>
+        public List<string> UserIds { get; set; }
+
+        /// <summary>
+        /// This property is ignored so it is not shown in the event object.
+        /// </summary>
+        [JsonIgnore]
+        public string Event { get => "GroupRemoveUsers"; }
+    }
+}

@@ -1,0 +1,22 @@
+using API.Interfaces;
+using Newtonsoft.Json;
+
+namespace API.Services.Payload
+{
+    /// <summary>
+    /// Event for when a user is remove.
+    /// </summary>
+    public class UserRemoteEvent : IMessagePayload
+    {
+        /// <summary>
+        /// The user id that got deleted
+        /// </summary>
+        public string UserId { get; set; }
+
+        /// <summary>
+        /// This property is ignored so it is not shown in the event object.
+        /// </summary>
+        [JsonIgnore]
+        public string Event { get => "UserRemove"; }
+    }
+}
