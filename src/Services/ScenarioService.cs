@@ -6,7 +6,6 @@ using Database.Model;
 using KVM.Protocol;
 using KVM.Protocol.EnumCollection;
 using KVM.Protocol.Classes;
-using KVM.Utilities.Logging;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;

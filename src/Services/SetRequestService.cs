@@ -8,16 +8,12 @@ using KVM.Protocol.Classes.Features;
 using KVM.Protocol.Classes.Scenario;
 using KVM.Protocol.EnumCollection;
 using KVM.Protocol.Modes.UvxExtended;
-using KVM.Protocol.SNMP;
-using KVM.Utilities;
-using KVM.Utilities.Logging;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Linq;
 using log4net;
 using System.Reflection;
-using SNMP_Agent.Protocols;
 using System.Net;
 using Microsoft.Extensions.Configuration;
 

@@ -9,6 +9,7 @@ namespace API.Controllers
 {
     public class KVMController : Controller
     {
+        [NonAction]
         [ApiExplorerSettings(IgnoreApi = true)]
         public string getUserOfRequest()
         {

@@ -11,19 +11,14 @@ using API.Helpers;
 using API.Interfaces;
 using API.Models;
 using API.Models.Extenders;
-using API.Models.Web;
 using API.Serialization;
-using Common.Utilities.Extensions;
 using Database;
 using Database.Model;
-using Database.Model.Struct;
 using KVM.Protocol;
 using KVM.Protocol.Classes;
 using KVM.Protocol.Classes.Extender;
 using KVM.Protocol.Classes.Extender.Interface;
 using KVM.Protocol.Classes.Features;
-using KVM.Protocol.Classes.Profile;
-using KVM.Protocol.Classes.Profile.Helpers;
 using KVM.Protocol.EnumCollection;
 using KVM.Protocol.Session;
 using log4net;
@@ -789,7 +784,7 @@ namespace API.Services
                         return new OkObjectResult(new List<string>());
                     }
 
-                    if (user.Role == Enum.GetName(typeof(RoleType), RoleType.Administrator))
+                    if (user.Role == Enum.GetName(typeof(RoleType), RoleType.UniversalAdmin))
                     {
                         return new OkObjectResult(allExtenders);
                     }

@@ -6,7 +6,7 @@ using Database;
 using Database.Model;
 using KVM.Protocol.Classes.Extender;
 using Microsoft.EntityFrameworkCore;
-using KVM.Protocol.KvmProtocol;
+using KVM.Protocol;
 using API.Interfaces.RoleBased;
 using KVM.Protocol.PermissionSystem;
 using User = API.Models.Users.User;
@@ -123,7 +123,7 @@ namespace API.Services
             extenderIDs = GetIdsIncludingMultiheadMembersOfExtenders(extenderIDs);
             using (var context = new SwitchingManagerContext())
             {
-                Database.Model.Group g = context.Groups.FirstOrDefault(x => x.Id == (ulong)groupID);
+                Database.Model.Group g = context.Groups.Include(x => x.Extenders).FirstOrDefault(x => x.Id == (ulong)groupID);
                 string s = "";
                 if (g != null)
                 {
@@ -191,7 +191,7 @@ namespace API.Services
         {
             using (var context = new SwitchingManagerContext())
             {
-                Database.Model.Group g = context.Groups.FirstOrDefault(x => x.Id == (ulong)groupID);
+                Database.Model.Group g = context.Groups.Include(x => x.Users).FirstOrDefault(x => x.Id == (ulong)groupID);
                 string s = "";
                 string a = "";
                 if (g == null)
@@ -284,9 +284,9 @@ namespace API.Services
             using (var context = new SwitchingManagerContext())
             {
                 //check for allowed count of admins
-                if (user.Role == RoleType.Admin.ToString())
+                if (user.Role == RoleType.UniversalAdmin.ToString())
                 {
-                    if (context.Users.Where(x => x.Role == RoleType.Admin.ToString()).Count() >= Licensing.AllowedAdmins)
+                    if (context.Users.Where(x => x.Role == RoleType.UniversalAdmin.ToString()).Count() >= Licensing.AllowedAdmins)
                     {
                         return apiUser;
                     }
@@ -317,7 +317,7 @@ namespace API.Services
                     {
                         RoleString = user.Role
                     };
-                    if (user.Role == RoleType.Admin.ToString())
+                    if (user.Role == RoleType.UniversalAdmin.ToString())
                     {
                         kvmu.IsAdmin = true;
                     }
@@ -338,8 +338,8 @@ namespace API.Services
 
                 if (user.Role != null && user.Role != string.Empty)
                 {
-                    int adminCount = context.Users.Where(x => x.Role == RoleType.Admin.ToString()).Count();
-                    if (user.Role != RoleType.Admin.ToString())
+                    int adminCount = context.Users.Where(x => x.Role == RoleType.UniversalAdmin.ToString()).Count();
+                    if (user.Role != RoleType.UniversalAdmin.ToString())
                     {
                         //Update Role to Non-Admin
                         model.Role = user.Role;

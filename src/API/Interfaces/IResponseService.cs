@@ -1,0 +1,9 @@
+using Microsoft.AspNetCore.Mvc;
+
+namespace API.Interfaces
+{
+    public interface IResponseService
+    {
+        IActionResult Get();
+    }
+}

@@ -1,0 +1,16 @@
+using API.Models;
+using AutoMapper;
+using Microsoft.AspNetCore.Mvc;
+
+namespace API.Interfaces
+{
+    public interface IScenarioService
+    {
+        IMapper Mapper { get; set; }
+        IActionResult GetAllScenarios(long userID);
+        IActionResult SaveSubScenario(JsonScenario jsonScenario, long userID);
+        IActionResult SaveActualScenario(string name, long userID);
+        IActionResult ApplyScenario(string id);
+        IActionResult DeleteScenario(string id);
+    }
+}
