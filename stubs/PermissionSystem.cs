@@ -68,11 +68,13 @@ namespace KVM.Protocol.PermissionSystem
                 {
                     new Group((int)dbGroup.Id, dbGroup.Name, dbGroup.ViewOnly).AllowedExtenderIds.UnionWith(dbGroup.Extenders.Select(x => x.Id));
                 }
-                foreach (var dbUser in db.Users.Include(x => x.Groups).ToList())
+                foreach (var dbUser in db.Users.ToList())
                 {
-                    var user = new User((int)dbUser.Id, dbUser.Username, dbUser.Password) { RoleString = dbUser.Role };
-                    user.IsAdmin = dbUser.Role == RoleType.UniversalAdmin.ToString();
-                    user.Groups.UnionWith(GetGroups().Where(g => dbUser.Groups.Any(x => (int)x.Id == g.Id)));
+                    new User((int)dbUser.Id, dbUser.Username, dbUser.Password)
+                    {
+                        RoleString = dbUser.Role,
+                        IsAdmin = dbUser.Role == RoleType.UniversalAdmin.ToString()
+                    };
                 }
             }
         }
@@ -100,10 +102,16 @@ namespace KVM.Protocol.PermissionSystem
 
     public class User : Authority
     {
+        /// <summary>Registers the user, in the groups the database gives it</summary>
         public User(int id, string username, string password) : base(id)
         {
             Username = username;
             Password = password;
+            using (var db = new SwitchingManagerContext())
+            {
+                var groupIds = db.Users.Where(x => x.Id == (ulong)id).SelectMany(x => x.Groups.Select(g => g.Id)).ToList();
+                Groups.UnionWith(GetGroups().Where(x => groupIds.Contains((ulong)x.Id)));
+            }
         }
 
         public string Username { get; }

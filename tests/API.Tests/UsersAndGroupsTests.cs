@@ -57,6 +57,8 @@ public class UsersAndGroupsTests(ApiFixture api)
             Assert.Equal([101UL], group.GetProperty("extenderIDs").EnumerateArray().Select(x => x.GetUInt64()));
             var groups = await api.Client.GetFromJsonAsync<List<JsonElement>>("/RoleBased/getgroups");
             Assert.Contains(groups, x => x.GetProperty("id").GetInt64() == groupId && x.GetProperty("name").GetString() == newName);
+            var deleteInfo = await api.Client.GetFromJsonAsync<JsonElement>("/Extenders/getdeleteextenderinfo?id=101");
+            Assert.Contains(newName, deleteInfo.GetProperty("groupNamesList").EnumerateArray().Select(x => x.GetString()));
 
             var member = api.ClientFor(await api.SignIn(name, "pw"));
             Assert.Equal(["101"], await member.GetFromJsonAsync<List<string>>("/Extenders/getextendersforuser"));
@@ -119,7 +121,7 @@ public class UsersAndGroupsTests(ApiFixture api)
             await api.Client.PostAsJsonAsync("/RoleBased/assignextenderstogroup", new { extenderIDs = new[] { 102 }, groupID = groupId });
             var group = await api.Client.GetFromJsonAsync<JsonElement>($"/RoleBased/getgroupbyid?id={groupId}");
             Assert.Equal([102UL, 103UL], group.GetProperty("extenderIDs").EnumerateArray().Select(x => x.GetUInt64()).Order());
-            Assert.Equal(HttpStatusCode.OK, (await ExtenderLogin(103, "ga-" + tag, "pw")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await ExtenderLogin(103, "v-" + tag, "pw")).StatusCode);
             await api.Client.PostAsync("/Extenders/extenderLogout?id=103", null);
         }
         finally

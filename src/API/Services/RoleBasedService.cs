@@ -53,6 +53,7 @@ namespace API.Services
                         g.Name = newName;
                         context.SaveChanges();
                         _logger.Debug($"User: {username}, edited group {g.Name}");
+                        Authority.GetGroups().FirstOrDefault(x => x.Id == id)?.Name = newName;
                     }
                 }
             }
