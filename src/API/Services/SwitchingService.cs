@@ -30,7 +30,7 @@ namespace API.Services
         }
 
         /// <summary>
-        /// Like Connections, but the source may also be a remote extender that is connected to local ones
+        /// Like Connections, but the source may also be a remote extender, to be connected to the local destinations
         /// </summary>
         public IActionResult ConnectionsCrossover(ConnectionsJson connections, string username, RoleType role)
         {
