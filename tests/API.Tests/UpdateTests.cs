@@ -42,6 +42,8 @@ public class UpdateTests(ApiFixture api)
 
         Assert.Equal(HttpStatusCode.OK, (await api.Client.PostAsync("/Update/sendandactivateupdate", Form("102", "fw-test-2.bin"))).StatusCode);
         Assert.Equal("fw-test-2.bin", (await Status())["102"].GetProperty("firmware").GetString());
+        File.Delete(Path.Combine(contentRoot, "updates", "fw-test-1.bin"));
+        File.Delete(Path.Combine(contentRoot, "updates", "fw-test-2.bin"));
     }
 
     [Fact]
