@@ -57,6 +57,7 @@ public class MultiheadGroupTests(ApiFixture api)
         group = (await FindGroup("getmultiheadgroups", x => x.GetProperty("id").GetString() == id)).Value;
         Assert.Equal(["102", "103"], group.GetProperty("extenders").EnumerateArray().Select(x => x.GetString()));
         Assert.Equal(["102:" + newName, "103:" + newName], Rows(id));
+        Assert.Equal(JsonValueKind.Null, (await GroupOf("202", "MultiheadGroup")).ValueKind);
 
         Assert.Equal(OK, await Post("removemultiheadgroup?id=" + id));
         Assert.Null(await FindGroup("getmultiheadgroups", x => x.GetProperty("id").GetString() == id));

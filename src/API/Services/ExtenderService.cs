@@ -148,6 +148,7 @@ namespace API.Services
                                     {
                                         multiheadGroup.Extenders.Remove(extender);
                                         MultiheadGroup.DeleteExtenderIndicesFromDatabase(extender, multiheadGroup);
+                                        extender.MultiheadGroup = null;
                                     }
                                 }
                             }
