@@ -47,8 +47,11 @@ public class UsersAndGroupsTests(ApiFixture api)
             string newName = "renamed-" + Guid.NewGuid().ToString("N")[..8];
             Assert.Equal(HttpStatusCode.OK, (await api.Client.PostAsync($"/RoleBased/editGroup?id={groupId}&newName={newName}", null)).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await api.Client.PostAsync($"/RoleBased/editGroupAccess?id={groupId}&newAccess=true", null)).StatusCode);
-            Assert.Equal(HttpStatusCode.OK, (await api.Client.PostAsJsonAsync("/RoleBased/assignuserstogroup", new { userIDs = new[] { userId }, groupID = groupId })).StatusCode);
-            Assert.Equal(HttpStatusCode.OK, (await api.Client.PostAsJsonAsync("/RoleBased/assignextenderstogroup", new { extenderIDs = new[] { 101 }, groupID = groupId })).StatusCode);
+            for (int i = 0; i < 2; i++) // assigning again changes nothing
+            {
+                Assert.Equal(HttpStatusCode.OK, (await api.Client.PostAsJsonAsync("/RoleBased/assignuserstogroup", new { userIDs = new[] { userId }, groupID = groupId })).StatusCode);
+                Assert.Equal(HttpStatusCode.OK, (await api.Client.PostAsJsonAsync("/RoleBased/assignextenderstogroup", new { extenderIDs = new[] { 101 }, groupID = groupId })).StatusCode);
+            }
 
             var group = await api.Client.GetFromJsonAsync<JsonElement>($"/RoleBased/getgroupbyid?id={groupId}");
             Assert.Equal(newName, group.GetProperty("name").GetString());
