@@ -31,7 +31,7 @@ namespace KVM.Protocol.EnumCollection
 
 namespace KVM.Protocol.Session
 {
-    public enum SessionCloseReasonType { AdminCommand, UserLogout }
+    public enum SessionCloseReasonType { AdminCommand }
 }
 
 namespace KVM.Protocol.Modes.UvxExtended

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using KVM.Protocol;
@@ -16,6 +17,16 @@ namespace API.Helpers
         public static BaseKvmExtender FindExtender(string extenderID)
         {
             return KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(x => x.ExtenderID.Value.ToString().Equals(extenderID));
+        }
+
+        /// <summary>
+        /// The extenders of the ids; unknownId is the first id that is not found, else null
+        /// </summary>
+        public static List<BaseKvmExtender> FindExtenders(string[] extenderIDs, out string unknownId)
+        {
+            extenderIDs ??= new string[0];
+            unknownId = extenderIDs.FirstOrDefault(x => FindExtender(x) == null);
+            return extenderIDs.Select(FindExtender).ToList();
         }
 
         public static IActionResult ToActionResult(this ServiceResult result)

@@ -144,13 +144,12 @@ namespace API.Services
             {
                 return new NotFoundObjectResult("Extender not found: " + connections.sourceId);
             }
-            var extenders = (connections.destinationIds ?? new string[0]).Select(x => new { Id = x, Extender = KvmHelpers.FindExtender(x) }).ToList();
-            var unknown = extenders.FirstOrDefault(x => x.Extender == null);
-            if (unknown != null)
+            var extenders = KvmHelpers.FindExtenders(connections.destinationIds, out string unknownId);
+            if (unknownId != null)
             {
-                return new NotFoundObjectResult("Extender not found: " + unknown.Id);
+                return new NotFoundObjectResult("Extender not found: " + unknownId);
             }
-            foreach (var extender in extenders.Select(x => x.Extender))
+            foreach (var extender in extenders)
             {
                 KvmProtocol.ExtenderManager.GetConnections()
                     .Where(x => (x.Remote == extender || x.Local == extender) && (source == null || x.Local == source || x.Remote == source))

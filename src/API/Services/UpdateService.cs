@@ -62,18 +62,17 @@ namespace API.Services
 
         public IActionResult Status(string[] extenderIds)
         {
-            var extenders = (extenderIds ?? new string[0]).Select(x => new { Id = x, Extender = KvmHelpers.FindExtender(x) }).ToList();
-            var unknown = extenders.FirstOrDefault(x => x.Extender == null);
-            if (unknown != null)
+            var extenders = KvmHelpers.FindExtenders(extenderIds, out string unknownId);
+            if (unknownId != null)
             {
-                return new NotFoundObjectResult("Extender not found: " + unknown.Id);
+                return new NotFoundObjectResult("Extender not found: " + unknownId);
             }
             return new OkObjectResult(extenders.Select(x => new
             {
                 ExtenderId = x.Id,
-                x.Extender.UpdateState,
-                x.Extender.Firmware,
-                x.Extender.PendingFirmware
+                x.UpdateState,
+                x.Firmware,
+                x.PendingFirmware
             }).ToList());
         }
     }
