@@ -79,11 +79,13 @@ namespace KVM.Protocol.Classes
         public enum MultiheadGroupType { ControlHub, VideoHub }
 
         private static readonly List<MultiheadGroup> groups = new List<MultiheadGroup>();
+        private int alignment;
+        private MultiheadGroupType type;
 
         public Guid ID { get; set; }
         public string Name { get; set; }
-        public int Alignment { get; set; }
-        public MultiheadGroupType Type { get; set; }
+        public int Alignment { get => alignment; set { alignment = value; SaveIfRegistered(); } }
+        public MultiheadGroupType Type { get => type; set { type = value; SaveIfRegistered(); } }
 
         [JsonIgnore]
         public List<BaseKvmExtender> Extenders { get; } = new List<BaseKvmExtender>();
@@ -142,6 +144,15 @@ namespace KVM.Protocol.Classes
             GroupIndexes.Save(group.ID, group.Name, group.Type.ToString(), group.Alignment, false, group.Extenders);
         }
 
+        /// <summary>A change of a registered group is kept</summary>
+        private void SaveIfRegistered()
+        {
+            if (GetAllMultiHeadGroups().Contains(this))
+            {
+                AddOrUpdateDatabase(this);
+            }
+        }
+
         internal static void LoadFromDatabase()
         {
             lock (groups)
@@ -162,6 +173,8 @@ namespace KVM.Protocol.Classes
 
     public class SplitHeadGroup
     {
+        private int alignment;
+
         public SplitHeadGroup(Guid id, string name, int alignment)
         {
             ID = id;
@@ -171,7 +184,7 @@ namespace KVM.Protocol.Classes
 
         public Guid ID { get; }
         public string Name { get; set; }
-        public int Alignment { get; set; }
+        public int Alignment { get => alignment; set { alignment = value; SaveIfRegistered(); } }
 
         [JsonIgnore]
         public List<BaseKvmExtender> Extenders { get; } = new List<BaseKvmExtender>();
@@ -179,6 +192,15 @@ namespace KVM.Protocol.Classes
         public void DisconnectAllConnections()
         {
             Extenders.ToList().ForEach(KvmProtocol.ExtenderManager.DisconnectAll);
+        }
+
+        /// <summary>A change of a registered group is kept</summary>
+        private void SaveIfRegistered()
+        {
+            if (SplitHeadManager.GetAllSplitHeadGroups().Contains(this))
+            {
+                SplitHeadManager.AddOrUpdateDatabase(this);
+            }
         }
     }
 

@@ -258,7 +258,14 @@ namespace KVM.Protocol.Classes.Extender
 
         public ServiceResult DeleteScalableConfiguration(int index)
         {
-            return ChangeScalableConfiguration(index, x => ScalableConfigurations.Remove(x));
+            return ChangeScalableConfiguration(index, x =>
+            {
+                ScalableConfigurations.Remove(x);
+                if (ActiveScalableConfiguration == index)
+                {
+                    ActiveScalableConfiguration = -1;
+                }
+            });
         }
 
         private ServiceResult ChangeScalableConfiguration(int index, Action<ScalableConfiguration> change)
@@ -283,13 +290,19 @@ namespace KVM.Protocol.Classes.Extender
                 KvmProtocol.Responses.Enqueue(new ExtenderReport(Id, command.Request, value));
                 return;
             }
+            if (command.Request == "Login")
+            {
+                dynamic login = command.Value;
+                LoggedInUser = login.IsLoggedIn ? login.Username : null;
+            }
             if (command.Key == null)
             {
                 requestState[command.Request] = command.Value;
             }
             else
             {
-                var values = requestState.GetValueOrDefault(command.Request) as Dictionary<string, object> ?? new Dictionary<string, object>();
+                // a copy: what was queued before keeps the values it had then
+                var values = new Dictionary<string, object>(requestState.GetValueOrDefault(command.Request) as Dictionary<string, object> ?? new Dictionary<string, object>());
                 values[command.Key] = command.Value;
                 requestState[command.Request] = values;
             }

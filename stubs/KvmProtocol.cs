@@ -47,7 +47,6 @@ namespace KVM.Protocol
         {
             GlobalSettings.Load(settingsFilePath);
             extendersFile = extendersFilePath;
-            Authority.LoadFromDatabase();
             ExtenderManager = new KvmExtenderManager();
             Logger.Info("KVM stack started");
         }
@@ -147,7 +146,9 @@ namespace KVM.Protocol
 
         public ServiceResult DeleteAllOfflineExtenders(bool remote, string username)
         {
-            foreach (var extender in AssociatedExtenders.Where(x => !x.Active && x.IsRemote == remote).ToList())
+            // an extender that a multi-head or split-head group or an MGS configuration holds stays, as with a single delete
+            foreach (var extender in AssociatedExtenders.Where(x => !x.Active && x.IsRemote == remote && x.MultiheadGroup == null && x.SplitheadGroup == null
+                && KvmProtocol.MgsConfigManager.GetMGSConfigurationByExtender(x) == null).ToList())
             {
                 AssociatedExtenders.Remove(extender);
                 Logger.Info($"User: {username}, deleted offline extender {extender.Id}");

@@ -35,6 +35,38 @@ public class AdvancedModeTests(ApiFixture api)
     }
 
     [Fact]
+    public async Task ReportsKeepTheStateOfTheirTimeAndALoginShowsInTheStatus()
+    {
+        bool before = GlobalSettings.Current.APIAdvancedMode;
+        GlobalSettings.Current.APIAdvancedMode = true;
+        try
+        {
+            await api.Client.GetAsync("/Response");
+            await api.Client.GetAsync("/InformRequest");
+            foreach (string brightness in new[] { "60", "80" })
+            {
+                (await api.Client.PostAsJsonAsync("/SetRequest/set_request_setting", new { Id = "203", Key = "Brightness", Int = brightness })).EnsureSuccessStatusCode();
+                (await api.Client.GetAsync("/GetRequest/get_request_Setting?id=203")).EnsureSuccessStatusCode();
+            }
+            foreach (bool isLoggedIn in new[] { true, false })
+            {
+                (await api.Client.PostAsJsonAsync("/SetRequest/set_request_login", new { Id = "201", IsLoggedIn = isLoggedIn, Username = "operator7" })).EnsureSuccessStatusCode();
+                (await api.Client.GetAsync("/GetRequest/status?id=201")).EnsureSuccessStatusCode();
+            }
+
+            var responses = (await api.Client.GetFromJsonAsync<JsonElement>("/Response")).EnumerateArray().ToList();
+            var informs = (await api.Client.GetFromJsonAsync<JsonElement>("/InformRequest")).EnumerateArray();
+            Assert.Equal([60, 80], responses.Where(x => x.GetProperty("request").GetString() == "Setting").Select(x => x.GetProperty("value").GetProperty("Brightness").GetInt32()));
+            Assert.Equal([60, 80], informs.Where(x => x.GetProperty("request").GetString() == "Setting").Select(x => x.GetProperty("value").GetProperty("Brightness").GetInt32()));
+            Assert.Equal(["operator7", null], responses.Where(x => x.GetProperty("request").GetString() == "Status").Select(x => x.GetProperty("value").GetProperty("loggedInUser").GetString()));
+        }
+        finally
+        {
+            GlobalSettings.Current.APIAdvancedMode = before;
+        }
+    }
+
+    [Fact]
     public async Task RequestsNeedAdvancedModeAndAKnownExtender()
     {
         bool before = GlobalSettings.Current.APIAdvancedMode;

@@ -117,6 +117,13 @@ public class ExtendersTests(ApiFixture api)
         Assert.Equal(OK, await Code("deleteById?id=104"));
         Assert.Equal(OK, await Code("deleteAllOfflineExtenders?remote=false"));
         Assert.Contains("204", await api.Client.GetFromJsonAsync<List<string>>("/Extenders"));
+        string mhName = "mh-offline-" + Guid.NewGuid();
+        await Post("addmultiheadgroup", new { id = "", name = mhName, type = "ControlHub", alignment = 0, extenders = new[] { "202", "205" } });
+        Assert.Equal(OK, await Code("deleteAllOfflineExtenders?remote=true"));
+        var mh = (await Get("getmultiheadgroups")).EnumerateArray().Single(x => x.GetProperty("name").GetString() == mhName);
+        Assert.Equal(["202", "205"], mh.GetProperty("extenders").EnumerateArray().Select(x => x.GetString()));
+        Assert.Contains("205", await api.Client.GetFromJsonAsync<List<string>>("/Extenders"));
+        await Post("removemultiheadgroup?id=" + mh.GetProperty("id").GetString());
         Assert.Equal(OK, await Code("deleteAllOfflineExtenders?remote=true"));
         var ids = await api.Client.GetFromJsonAsync<List<string>>("/Extenders");
         Assert.Empty(ids.Intersect(new[] { "104", "204", "205" }));

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Database;
+using KVM.Protocol;
 using static System.Net.HttpStatusCode;
 
 namespace API.Tests;
@@ -46,6 +47,7 @@ public class MultiheadGroupTests(ApiFixture api)
 
         string newName = name + "-renamed";
         Assert.Equal(OK, await Post("addmultiheadgroup", new { id, name = newName, type = "ControlHub", alignment = 1, extenders = new[] { "202" } }));
+        KvmProtocol.ReloadDatabase(); // the groups as a restart reads them: the alignment changed with no member added
         group = (await FindGroup("getmultiheadgroups", x => x.GetProperty("id").GetString() == id)).Value;
         Assert.Equal(newName, group.GetProperty("name").GetString());
         Assert.Equal(1, group.GetProperty("alignment").GetInt32());

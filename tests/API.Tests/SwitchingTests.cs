@@ -118,6 +118,7 @@ public class SwitchingTests(ApiFixture api)
 
         Assert.Equal(HttpStatusCode.OK, (await api.Client.PostAsync("/Switching/deleteScalabeConfiguration?extenderId=101&index=1", null)).StatusCode);
         Assert.DoesNotContain(1, (await Configs("101")).EnumerateArray().Select(x => x.GetProperty("index").GetInt32()));
+        Assert.Equal(-1, (await Info("101")).GetProperty("ActiveScalableConfiguration").GetInt32());
         Assert.Equal(HttpStatusCode.NotFound, (await api.Client.PostAsync("/Switching/deleteScalabeConfiguration?extenderId=101&index=1", null)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await api.Client.PostAsync("/Switching/applyScalabeConfiguration?extenderId=201&index=7", null)).StatusCode);
     }
