@@ -83,25 +83,31 @@ namespace API.Services
                 }
 
                 _clients.Add(id, socket);
-                SendClientTheirId(id, socket).Wait();
-
-                while (socket.State == WebSocketState.Open)
+                try
                 {
-                    byte[] buffer = new byte[4096];
+                    SendClientTheirId(id, socket).Wait();
 
-                    List<byte> package = new List<byte>();
-                    WebSocketReceiveResult result;
-                    do
+                    while (socket.State == WebSocketState.Open)
                     {
-                        WebSocketReceiveResult received = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None);
-                        result = received;
-                        package.AddRange(new ArraySegment<byte>(buffer, 0, result.Count));
-                    } while (!result.EndOfMessage);
+                        byte[] buffer = new byte[4096];
 
-                    string message = Encoding.ASCII.GetString(package.ToArray());
+                        List<byte> package = new List<byte>();
+                        WebSocketReceiveResult result;
+                        do
+                        {
+                            WebSocketReceiveResult received = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None);
+                            result = received;
+                            package.AddRange(new ArraySegment<byte>(buffer, 0, result.Count));
+                        } while (!result.EndOfMessage);
+
+                        string message = Encoding.ASCII.GetString(package.ToArray());
+                    }
+                    await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", System.Threading.CancellationToken.None);
                 }
-                await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", System.Threading.CancellationToken.None);
-                _clients.Remove(id);
+                finally
+                {
+                    _clients.Remove(id);
+                }
             }
             catch (Exception ex)
             {
