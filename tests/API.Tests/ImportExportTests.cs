@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
+using Microsoft.Data.Sqlite;
 
 namespace API.Tests;
 
@@ -28,6 +30,31 @@ public class ImportExportTests(ApiFixture api)
     private async Task<JsonElement> GroupsOf102()
     {
         return (await api.Client.GetFromJsonAsync<JsonElement>("/Extenders/getdeleteextenderinfo?id=102")).GetProperty("groupNamesList");
+    }
+
+    [Fact]
+    public async Task ImportRefusesAFileThatIsNoDatabaseOfThisProgramOrHoldsMoreAdminsThanLicensed()
+    {
+        string copy = Path.Combine(api.DataDirectory, "two-admins.db");
+        File.WriteAllBytes(copy, await api.Client.GetByteArrayAsync("/ImportExport/exportdatabase"));
+        using (var connection = new SqliteConnection("Data Source=" + copy + ";Pooling=False"))
+        {
+            connection.Open();
+            var command = connection.CreateCommand();
+            command.CommandText = "INSERT INTO Users (Username, Password, Role) VALUES ('second-admin', 'x', 'UniversalAdmin')";
+            command.ExecuteNonQuery();
+        }
+
+        foreach (var (file, refusal) in new[] { (Encoding.UTF8.GetBytes("plain text"), "not a database"), (File.ReadAllBytes(copy), "licence") })
+        {
+            var import = await api.Client.PostAsync("/ImportExport/importdatabase", new MultipartFormDataContent { { new ByteArrayContent(file), "Files", "upload.db" } });
+            Assert.Equal(HttpStatusCode.BadRequest, import.StatusCode);
+            Assert.Contains(refusal, await import.Content.ReadAsStringAsync());
+        }
+
+        // the current database stays
+        Assert.NotNull(await api.SignIn("admin", "admin"));
+        Assert.DoesNotContain("second-admin", await api.Client.GetStringAsync("/RoleBased/getusers"));
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using API.Helpers;
 using API.Interfaces;
 using Database;
 using KVM.Protocol;
+using KVM.Protocol.PermissionSystem;
 using log4net;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -27,7 +28,7 @@ namespace API.Services
         }
 
         /// <summary>
-        /// Puts the uploaded database in place of the current one; the KVM stack reads it again
+        /// Checks the uploaded database, then puts it in place of the current one; the KVM stack reads it again
         /// </summary>
         public IActionResult ImportDatabase(FileUploadApi fileUpload, string username)
         {
@@ -35,15 +36,23 @@ namespace API.Services
             {
                 return new BadRequestObjectResult("No database file");
             }
+            string upload = Path.GetTempFileName();
             try
             {
-                SqliteConnection.ClearAllPools();
-                File.Delete(SwitchingManagerContext.DatabasePath + "-wal");
-                File.Delete(SwitchingManagerContext.DatabasePath + "-shm");
-                using (var stream = File.Create(SwitchingManagerContext.DatabasePath))
+                using (var stream = File.Create(upload))
                 {
                     fileUpload.Files[0].CopyTo(stream);
                 }
+                string refusal = CheckDatabase(upload);
+                if (refusal != null)
+                {
+                    _logger.Warn($"User: {username}, import of the database {fileUpload.Files[0].FileName} refused: {refusal}");
+                    return new BadRequestObjectResult(refusal);
+                }
+                SqliteConnection.ClearAllPools();
+                File.Delete(SwitchingManagerContext.DatabasePath + "-wal");
+                File.Delete(SwitchingManagerContext.DatabasePath + "-shm");
+                File.Copy(upload, SwitchingManagerContext.DatabasePath, true);
                 KvmProtocol.ReloadDatabase();
                 _logger.Info($"User: {username}, imported the database {fileUpload.Files[0].FileName}");
                 return new OkResult();
@@ -54,6 +63,37 @@ namespace API.Services
                 _logger.Error(ex);
                 return new StatusCodeResult(StatusCodes.Status500InternalServerError);
             }
+            finally
+            {
+                File.Delete(upload);
+            }
+        }
+
+        /// <summary>
+        /// Why the file can't be imported: it is no database of this program, or it holds more admins than the licence allows; null when it can
+        /// </summary>
+        private static string CheckDatabase(string path)
+        {
+            using (var connection = new SqliteConnection("Data Source=" + path + ";Pooling=False"))
+            {
+                var command = connection.CreateCommand();
+                command.CommandText = "SELECT COUNT(*) FROM (SELECT Id, Username, Password, Role FROM Users) WHERE Role = $role";
+                command.Parameters.AddWithValue("$role", RoleType.UniversalAdmin.ToString());
+                try
+                {
+                    connection.Open();
+                    long admins = (long)command.ExecuteScalar();
+                    if (admins > Licensing.AllowedAdmins)
+                    {
+                        return $"The database holds {admins} admins, the licence allows {Licensing.AllowedAdmins}";
+                    }
+                }
+                catch (SqliteException)
+                {
+                    return "The file is not a database of this program";
+                }
+            }
+            return null;
         }
     }
 }
