@@ -24,7 +24,10 @@ namespace API.Helpers
         /// </summary>
         public static List<BaseKvmExtender> FindExtenders(string[] extenderIDs, out string unknownId)
         {
-            extenderIDs ??= new string[0];
+            if (extenderIDs == null)
+            {
+                extenderIDs = new string[0];
+            }
             unknownId = extenderIDs.FirstOrDefault(x => FindExtender(x) == null);
             return extenderIDs.Select(FindExtender).ToList();
         }

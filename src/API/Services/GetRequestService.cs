@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using API.Helpers;
 using API.Interfaces;
 using KVM.Protocol;
@@ -16,7 +17,7 @@ namespace API.Services
     /// </summary>
     public class GetRequestService : IGetRequestService
     {
-        private static readonly ILog _logger = LogManager.GetLogger(typeof(GetRequestService));
+        private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         public IActionResult GetRequest()
         {

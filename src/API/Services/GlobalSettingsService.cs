@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Reflection;
 using API.Interfaces;
 using API.Models;
 using KVM.Protocol;
@@ -15,7 +16,7 @@ namespace API.Services
     /// </summary>
     public class GlobalSettingsService : IGlobalSettingsService
     {
-        private static readonly ILog _logger = LogManager.GetLogger(typeof(GlobalSettingsService));
+        private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         public IActionResult GetSettings()
         {

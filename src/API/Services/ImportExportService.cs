@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using API.Helpers;
 using API.Interfaces;
 using Database;
@@ -17,7 +18,7 @@ namespace API.Services
     /// </summary>
     public class ImportExportService : IImportExportService
     {
-        private static readonly ILog _logger = LogManager.GetLogger(typeof(ImportExportService));
+        private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         public IActionResult ExportDatabase(string username)
         {

@@ -53,7 +53,11 @@ namespace API.Services
                         g.Name = newName;
                         context.SaveChanges();
                         _logger.Debug($"User: {username}, edited group {g.Name}");
-                        Authority.GetGroups().FirstOrDefault(x => x.Id == id)?.Name = newName;
+                        var group = Authority.GetGroups().FirstOrDefault(x => x.Id == id);
+                        if (group != null)
+                        {
+                            group.Name = newName;
+                        }
                     }
                 }
             }

@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using API.Helpers;
 using API.Interfaces;
 using API.Models;
 using API.Services.MvcModel;
 using Database;
 using KVM.Protocol;
+using KVM.Protocol.Classes;
 using KVM.Protocol.Classes.Extender;
 using KVM.Protocol.PermissionSystem;
 using log4net;
@@ -22,7 +24,7 @@ namespace API.Services
     public class SwitchingService : ISwitchingService
     {
         private const int ViewOnlyAccessMode = 1;
-        private static readonly ILog _logger = LogManager.GetLogger(typeof(SwitchingService));
+        private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         public IActionResult Connections(ConnectionsJson connections, string username, RoleType role)
         {
@@ -57,7 +59,8 @@ namespace API.Services
                 return new BadRequestObjectResult("Source is no local extender: " + connections.sourceId);
             }
 
-            var pairs = new List<(BaseKvmExtender Local, BaseKvmExtender Remote, bool ViewOnly)>();
+            string[] channels = videoSharing ? new[] { "Video" } : connections.channels;
+            var pairs = new List<ExtenderConnection>();
             foreach (string id in connections.destinationIds ?? new string[0])
             {
                 BaseKvmExtender destination = KvmHelpers.FindExtender(id);
@@ -76,10 +79,9 @@ namespace API.Services
                 {
                     return new ObjectResult("User " + username + " may not connect " + local.Id + " and " + remote.Id) { StatusCode = StatusCodes.Status403Forbidden };
                 }
-                pairs.Add((local, remote, viewOnly.Value || videoSharing || connections.accessMode == ViewOnlyAccessMode));
+                pairs.Add(new ExtenderConnection(local, remote, channels, viewOnly.Value || videoSharing || connections.accessMode == ViewOnlyAccessMode));
             }
 
-            string[] channels = videoSharing ? new[] { "Video" } : connections.channels;
             foreach (var pair in pairs)
             {
                 KvmProtocol.ExtenderManager.Connect(pair.Local, pair.Remote, channels, pair.ViewOnly);

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using API.Helpers;
 using API.Interfaces;
 using KVM.Protocol.Classes.Extender;
@@ -14,7 +15,7 @@ namespace API.Services
     /// </summary>
     public class UpdateService : IUpdateService
     {
-        private static readonly ILog _logger = LogManager.GetLogger(typeof(UpdateService));
+        private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         public IWebHostEnvironment WebHostEnvironment { get; set; }
 

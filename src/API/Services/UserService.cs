@@ -1,6 +1,7 @@
 using System;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
+using System.Reflection;
 using System.Security.Claims;
 using System.Text;
 using API.Interfaces;
@@ -18,7 +19,7 @@ namespace API.Services
     /// </summary>
     public class UserService : IUserService
     {
-        private static readonly ILog _logger = LogManager.GetLogger(typeof(UserService));
+        private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private readonly IConfiguration _configuration;
 
         public UserService(IConfiguration configuration)
