@@ -1,11 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using KVM.Protocol;
-using KVM.Protocol.Classes;
 using KVM.Protocol.Classes.Extender;
-using KVM.Protocol.EnumCollection;
-using Microsoft.AspNetCore.Mvc;
 
 namespace API.Helpers
 {
@@ -30,23 +26,6 @@ namespace API.Helpers
             }
             unknownId = extenderIDs.FirstOrDefault(x => FindExtender(x) == null);
             return extenderIDs.Select(FindExtender).ToList();
-        }
-
-        public static IActionResult ToActionResult(this ServiceResult result)
-        {
-            switch (result.Type)
-            {
-                case ServiceResultType.Success:
-                    return new OkResult();
-                case ServiceResultType.Conflict:
-                    return new ConflictObjectResult(result.Message);
-                case ServiceResultType.NotFound:
-                    return new NotFoundObjectResult(result.Message);
-                case ServiceResultType.BadRequest:
-                    return new BadRequestObjectResult(result.Message);
-                default:
-                    return new StatusCodeResult((int)HttpStatusCode.InternalServerError);
-            }
         }
     }
 }

@@ -1136,7 +1136,7 @@ namespace API.Services
             }
         }
 
-        private IActionResult ConvertServiceResultToActionResult(ServiceResult result)
+        public static IActionResult ConvertServiceResultToActionResult(ServiceResult result)
         {
             switch (result.Type)
             {

@@ -21,7 +21,7 @@ namespace API.Services
 
         public IActionResult UnlockLicensesKey(LicensesKey licensesKey)
         {
-            return Licensing.UnlockKey(licensesKey?.Key).ToActionResult();
+            return ExtenderService.ConvertServiceResultToActionResult(Licensing.UnlockKey(licensesKey?.Key));
         }
 
         public IActionResult UploadHardwareLicenses(FileUploadApi files)
@@ -38,7 +38,7 @@ namespace API.Services
                     ServiceResult result = Licensing.UploadLicenseFile(file.FileName, stream.ToArray());
                     if (result.Type != ServiceResultType.Success)
                     {
-                        return result.ToActionResult();
+                        return ExtenderService.ConvertServiceResultToActionResult(result);
                     }
                 }
             }

@@ -243,7 +243,7 @@ namespace API.Services
                 return new NotFoundObjectResult("Extender not found: " + extenderID);
             }
             _logger.Debug($"User: {username}, connects gateway {extenderID} to virtual machine {virtualMachineName}");
-            return extender.ConnectVirtualMachine(virtualMachineName).ToActionResult();
+            return ExtenderService.ConvertServiceResultToActionResult(extender.ConnectVirtualMachine(virtualMachineName));
         }
 
         public IActionResult DisconnectGwAndVirtualMachine(string virtualMachineName, string username)
@@ -291,7 +291,7 @@ namespace API.Services
                 return new NotFoundObjectResult("Extender not found: " + extenderId);
             }
             _logger.Debug($"User: {username}, changes the scalable configurations of {extenderId}");
-            return change(extender).ToActionResult();
+            return ExtenderService.ConvertServiceResultToActionResult(change(extender));
         }
     }
 }

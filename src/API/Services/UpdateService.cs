@@ -47,7 +47,7 @@ namespace API.Services
                 files.Files[0].CopyTo(stream);
             }
             _logger.Info($"User: {username}, sends update {path} to extender {id}");
-            return extender.SendFirmware(path).ToActionResult();
+            return ExtenderService.ConvertServiceResultToActionResult(extender.SendFirmware(path));
         }
 
         public IActionResult ActivateUpdate(string id, string username)
@@ -58,7 +58,7 @@ namespace API.Services
                 return new NotFoundObjectResult("Extender not found: " + id);
             }
             _logger.Info($"User: {username}, activates the update of extender {id}");
-            return extender.ActivateFirmware().ToActionResult();
+            return ExtenderService.ConvertServiceResultToActionResult(extender.ActivateFirmware());
         }
 
         public IActionResult Status(string[] extenderIds)
