@@ -47,12 +47,16 @@ namespace KVM.Protocol.Classes.Scenario
             return SaveSubScenario(new DbScenario { Name = name, Connections = connections.ToList() }, userID);
         }
 
-        /// <summary>Updates the scenario with the same id, or adds it</summary>
+        /// <summary>Updates the user's scenario with the same id, or adds it</summary>
         public ServiceResult SaveSubScenario(DbScenario scenario, long userID)
         {
             using (var db = new SwitchingManagerContext())
             {
                 var saved = db.Scenarios.Include(x => x.Connections).FirstOrDefault(x => x.Id == scenario.Id);
+                if (saved != null && saved.UserId != userID)
+                {
+                    return new ServiceResult(ServiceResultType.NotFound, "Scenario not found");
+                }
                 bool added = saved == null;
                 if (added)
                 {
@@ -75,13 +79,13 @@ namespace KVM.Protocol.Classes.Scenario
             return new ServiceResult(ServiceResultType.Success);
         }
 
-        /// <summary>Makes the scenario's connections again</summary>
-        public ServiceResult ApplyScenario(string id)
+        /// <summary>Makes the connections of the user's scenario again</summary>
+        public ServiceResult ApplyScenario(string id, long userID)
         {
             DbScenario scenario;
             using (var db = new SwitchingManagerContext())
             {
-                scenario = db.Scenarios.Include(x => x.Connections).FirstOrDefault(x => x.Id == id);
+                scenario = db.Scenarios.Include(x => x.Connections).FirstOrDefault(x => x.Id == id && x.UserId == userID);
             }
             if (scenario == null)
             {
@@ -101,11 +105,11 @@ namespace KVM.Protocol.Classes.Scenario
             return new ServiceResult(ServiceResultType.Success);
         }
 
-        public ServiceResult DeleteScenario(string id)
+        public ServiceResult DeleteScenario(string id, long userID)
         {
             using (var db = new SwitchingManagerContext())
             {
-                var scenario = db.Scenarios.Include(x => x.Connections).FirstOrDefault(x => x.Id == id);
+                var scenario = db.Scenarios.Include(x => x.Connections).FirstOrDefault(x => x.Id == id && x.UserId == userID);
                 if (scenario == null)
                 {
                     return new ServiceResult(ServiceResultType.NotFound, "Scenario not found");

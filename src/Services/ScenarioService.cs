@@ -32,9 +32,9 @@ namespace API.Services
         /// <summary>
         /// Apply the given scenario
         /// </summary>
-        public IActionResult ApplyScenario(string id)
+        public IActionResult ApplyScenario(string id, long userID)
         {
-            ServiceResult result = KvmExtenderManager.ScenarioManager.ApplyScenario(id);
+            ServiceResult result = KvmExtenderManager.ScenarioManager.ApplyScenario(id, userID);
 
             return ConvertServiceResultToActionResult(result);
         }
@@ -72,9 +72,9 @@ namespace API.Services
         /// <summary>
         /// Delete a scenario
         /// </summary>
-        public IActionResult DeleteScenario(string id)
+        public IActionResult DeleteScenario(string id, long userID)
         {
-            ServiceResult result = KVM.Protocol.KvmExtenderManager.ScenarioManager.DeleteScenario(id);
+            ServiceResult result = KVM.Protocol.KvmExtenderManager.ScenarioManager.DeleteScenario(id, userID);
 
             return ConvertServiceResultToActionResult(result);
         }

@@ -141,8 +141,8 @@ namespace API.Services
                 }
 
                 byte id = Convert.ToByte(setRequest.Id);
-                uint videoIp = Convert.ToUInt32(setRequest.VideoIp);
-                uint usbDestIp = Convert.ToUInt32(setRequest.Usb_Dest_Ip);
+                uint videoIp = BitConverter.ToUInt32(IPAddress.Parse(setRequest.VideoIp).GetAddressBytes(), 0);
+                uint usbDestIp = BitConverter.ToUInt32(IPAddress.Parse(setRequest.Usb_Dest_Ip).GetAddressBytes(), 0);
 
                 KvmProtocol.Send(
                     extender.ExtenderID,
@@ -167,6 +167,10 @@ namespace API.Services
                     return new ConflictObjectResult("ApiAdvancedmode is disabled");
                 }
                 object validObject = GetValidObject(setRequest);
+                if (validObject is IActionResult)
+                {
+                    return (IActionResult)validObject;
+                }
 
 
 

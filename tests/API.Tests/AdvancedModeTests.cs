@@ -27,6 +27,9 @@ public class AdvancedModeTests(ApiFixture api)
             Assert.Contains(responses.EnumerateArray(), x => IsDestination(x, "127.0.0.21"));
             var informs = await api.Client.GetFromJsonAsync<JsonElement>("/InformRequest");
             Assert.Contains(informs.EnumerateArray(), x => IsDestination(x, "127.0.0.21"));
+
+            var mvc = new { Id = "101", VideoIp = "127.0.0.21", Usb_Dest_Ip = "127.0.0.22" };
+            (await api.Client.PostAsJsonAsync("/SetRequest/set_request_mvc_setup", mvc)).EnsureSuccessStatusCode();
         }
         finally
         {
@@ -79,6 +82,7 @@ public class AdvancedModeTests(ApiFixture api)
             Assert.Equal(HttpStatusCode.Conflict, (await api.Client.GetAsync("/InformRequest")).StatusCode);
 
             GlobalSettings.Current.APIAdvancedMode = true;
+            Assert.Equal(HttpStatusCode.InternalServerError, (await api.Client.PostAsJsonAsync("/SetRequest/set_request_setting", new { Id = "203", Key = "Brightness" })).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await api.Client.PostAsJsonAsync("/SetRequest/set_request_destination", new { Id = "999", Dest_Ip = "127.0.0.21", Channel = "0" })).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await api.Client.GetAsync("/GetRequest/destination?id=999")).StatusCode);
         }

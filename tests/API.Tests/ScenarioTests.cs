@@ -51,10 +51,30 @@ public class ScenarioTests(ApiFixture api)
     }
 
     [Fact]
-    public async Task UnknownScenarioIsNotFound()
+    public async Task UnknownScenarioAndAnotherUsersScenarioAreNotFound()
     {
         string id = Guid.NewGuid().ToString();
         Assert.Equal(HttpStatusCode.NotFound, (await api.Client.PostAsync("/Scenario/applyScenario?id=" + id, null)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await api.Client.PostAsync("/Scenario/deleteScenario?id=" + id, null)).StatusCode);
+
+        string name = "scenario-" + Guid.NewGuid();
+        (await api.Client.PostAsync("/Scenario/saveActualScenario?name=" + name, null)).EnsureSuccessStatusCode();
+        id = (await Scenario(name)).Value.GetProperty("id").GetString();
+        var created = await api.Client.PostAsJsonAsync("/RoleBased/createuser", new { username = "op-" + id, password = "pw", role = "Viewer" });
+        long userId = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt64();
+        try
+        {
+            var other = api.ClientFor(await api.SignIn("op-" + id, "pw"));
+            Assert.Equal(HttpStatusCode.NotFound, (await other.PostAsync("/Scenario/applyScenario?id=" + id, null)).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await other.PostAsync("/Scenario/deleteScenario?id=" + id, null)).StatusCode);
+            var renamed = new { Id = id, Name = "taken", Connections = new object[0] };
+            Assert.Equal(HttpStatusCode.NotFound, (await other.PostAsJsonAsync("/Scenario/saveSubScenario", renamed)).StatusCode);
+            Assert.NotNull(await Scenario(name));
+        }
+        finally
+        {
+            await api.Client.PostAsync("/Scenario/deleteScenario?id=" + id, null);
+            await api.Client.DeleteAsync($"/RoleBased/removeuserbyid?id={userId}");
+        }
     }
 }

@@ -111,9 +111,10 @@ public class UsersAndGroupsTests(ApiFixture api)
             Assert.Equal(405, (int)(await api.Client.DeleteAsync($"/RoleBased/removeuserbyid?id={adminId}")).StatusCode);
             Assert.Equal("UniversalAdmin", (await api.Client.GetFromJsonAsync<JsonElement>($"/RoleBased/getuserbyid?id={adminId}")).GetProperty("role").GetString());
 
-            // a group admin's new user joins its group; it sees its group's users only
-            await api.Client.PostAsJsonAsync("/RoleBased/assignuserstogroup", new { userIDs = new[] { groupAdminId }, groupID = groupId });
+            // a group admin in no group sees no users; once in one, its new user joins its group and it sees its group's users only
             var groupAdmin = api.ClientFor(await api.SignIn("ga-" + tag, "pw"));
+            Assert.Empty(await groupAdmin.GetFromJsonAsync<List<JsonElement>>("/RoleBased/getusers"));
+            await api.Client.PostAsJsonAsync("/RoleBased/assignuserstogroup", new { userIDs = new[] { groupAdminId }, groupID = groupId });
             viewerId = await CreateUser(groupAdmin, "v-" + tag, "Viewer");
             var seen = (await groupAdmin.GetFromJsonAsync<List<JsonElement>>("/RoleBased/getusers")).Select(x => x.GetProperty("id").GetInt64()).Order();
             Assert.Equal(new[] { groupAdminId, viewerId }.Order(), seen);

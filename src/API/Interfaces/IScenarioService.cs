@@ -10,7 +10,7 @@ namespace API.Interfaces
         IActionResult GetAllScenarios(long userID);
         IActionResult SaveSubScenario(JsonScenario jsonScenario, long userID);
         IActionResult SaveActualScenario(string name, long userID);
-        IActionResult ApplyScenario(string id);
-        IActionResult DeleteScenario(string id);
+        IActionResult ApplyScenario(string id, long userID);
+        IActionResult DeleteScenario(string id, long userID);
     }
 }

@@ -346,7 +346,7 @@ namespace API.Services
                             case TypeCode.UInt16:
                             case TypeCode.UInt32:
                             case TypeCode.UInt64:
-                                prop.SetValue(extender, uint.Parse(value));
+                                prop.SetValue(extender, Convert.ChangeType(value, prop.PropertyType));
                                 break;
                             case TypeCode.Boolean:
                                 if ((key == "ConnectChanelVideo" || key == "ConnectChanelVideo1" || key == "ConnectChanelUSBHID" || key == "ConnectChanelUSB2" || key == "ConnectChanelAudio" || key == "ConnectChanelSerial") && extender.MultiheadGroup != null)
@@ -462,7 +462,7 @@ namespace API.Services
                             {
                             }
                         }
-                        if (prop.PropertyType == typeof(IKvmExtender))
+                        else if (prop.PropertyType == typeof(IKvmExtender))
                         {
                             IKvmExtender ext = (IKvmExtender)prop.GetValue(extender);
                             if (ext != null)
@@ -976,7 +976,7 @@ namespace API.Services
                 MCGroupIds.Sort();
 
                 uint gapCheck = MCGroupIds.Count > 0 ? MCGroupIds[0] : 0;
-                foreach (var group in MCGroupIds)
+                while (MCGroupIds.Count > 0 && gapCheck < MCGroupIds.Last())
                 {
                     if (!MCGroupIds.Contains(gapCheck))
                     {

@@ -389,8 +389,8 @@ namespace API.Services
                 //filter users if parent is "GroupAdmin"
                 if (parentuser != null && parentuser.Role == RoleType.GroupAdmin.ToString())
                 {
-                    var groupAdminGroup = parentuser.Groups.ElementAt(0);
-                    users = users.Where(x => x.Groups.Count > 0 && x.Groups.ElementAt(0).Id == groupAdminGroup.Id).ToList();
+                    var groupAdminGroup = parentuser.Groups.FirstOrDefault();
+                    users = users.Where(x => x.Groups.Count > 0 && x.Groups.ElementAt(0).Id == groupAdminGroup?.Id).ToList();
                 }
 
                 apiUsers = Mapper.Map<List<Database.Model.User>, List<User>>(users);

@@ -86,7 +86,7 @@ namespace API.Services
             {
                 KvmProtocol.ExtenderManager.Connect(pair.Local, pair.Remote, channels, pair.ViewOnly);
             }
-            _logger.Debug($"User: {username}, connected {connections.sourceId} with {string.Join(",", pairs.Select(x => x.ViewOnly ? x.Remote.Id + " (view only)" : x.Remote.Id))}");
+            _logger.Debug($"User: {username}, connected {connections.sourceId} with {string.Join(",", pairs.Select(x => (source.IsRemote ? x.Local.Id : x.Remote.Id) + (x.ViewOnly ? " (view only)" : "")))}");
             return new OkResult();
         }
 

@@ -40,7 +40,7 @@ namespace API.Serialization
         /// <returns>IP address as IPAddress object</returns>
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            return IPAddress.Parse((string)reader.Value);
+            return reader.TokenType == JsonToken.Null ? null : IPAddress.Parse((string)reader.Value);
         }
     }
 }

@@ -41,6 +41,10 @@ namespace API.Serialization
         /// <returns>IPEndpoint as IPEndoint object</returns>
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null)
+            {
+                return null;
+            }
             JObject jo = JObject.Load(reader);
             IPAddress address = jo["Address"].ToObject<IPAddress>(serializer);
             int port = (int)jo["Port"];

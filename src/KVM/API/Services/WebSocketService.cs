@@ -5,6 +5,7 @@ using KVM.Protocol.Classes.Extender;
 using KVM.Protocol.EventArguments;
 using Database;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.WebSockets;
@@ -12,6 +13,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Collections.Specialized;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using log4net;
 using API.Services.Payload;
 using KVM.Protocol.Classes;
@@ -25,7 +27,12 @@ namespace API.Services
     {
         private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private Dictionary<string, WebSocket> _clients = new Dictionary<string, WebSocket>();
+        private ConcurrentDictionary<string, WebSocket> _clients = new ConcurrentDictionary<string, WebSocket>();
+
+        /// <summary>
+        /// One lock for each web socket, as a web socket takes one send at a time.
+        /// </summary>
+        private readonly ConditionalWeakTable<WebSocket, System.Threading.SemaphoreSlim> _sendLocks = new ConditionalWeakTable<WebSocket, System.Threading.SemaphoreSlim>();
 
         /// <summary>
         /// Bool to decide whether we want to accept new websocket connections or discard them.
@@ -82,7 +89,7 @@ namespace API.Services
                     return;
                 }
 
-                _clients.Add(id, socket);
+                if (!_clients.TryAdd(id, socket)) { throw new InvalidOperationException("Web socket client id taken: " + id); }
                 try
                 {
                     SendClientTheirId(id, socket).Wait();
@@ -106,7 +113,7 @@ namespace API.Services
                 }
                 finally
                 {
-                    _clients.Remove(id);
+                    _clients.TryRemove(id, out _);
                 }
             }
             catch (Exception ex)
@@ -299,10 +306,14 @@ namespace API.Services
             }
         }
         /// <summary>
-        /// Deletes all clients from the clients dictonary.
+        /// Closes the web sockets of all clients and deletes them from the clients dictonary.
         /// </summary>
         private void DisconnectAllWebSockets()
         {
+            foreach (WebSocket socket in _clients.Values)
+            {
+                socket.Abort();
+            }
             _clients.Clear();
         }
 
@@ -320,9 +331,18 @@ namespace API.Services
                 {
                     try
                     {
-                        byte[] msg = Encoding.ASCII.GetBytes(message);
+                        byte[] msg = Encoding.UTF8.GetBytes(message);
                         var arraySegment = new ArraySegment<byte>(msg, 0, msg.Length);
-                        await socket.SendAsync(arraySegment, WebSocketMessageType.Text, true, System.Threading.CancellationToken.None);
+                        System.Threading.SemaphoreSlim sendLock = _sendLocks.GetValue(socket, s => new System.Threading.SemaphoreSlim(1, 1));
+                        await sendLock.WaitAsync();
+                        try
+                        {
+                            await socket.SendAsync(arraySegment, WebSocketMessageType.Text, true, System.Threading.CancellationToken.None);
+                        }
+                        finally
+                        {
+                            sendLock.Release();
+                        }
                     }
                     catch (Exception ex)
                     {

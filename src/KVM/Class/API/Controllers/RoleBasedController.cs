@@ -189,6 +189,11 @@ namespace API.Controllers
                 };
             }
 
+            if (_roleBasedService.GetUserByID(user.Id) == null)
+            {
+                return new NotFoundResult();
+            }
+
             _roleBasedService.EditUser(user, getUserOfRequest());
             
             UserEdit userEditMessage = new() { UserId = user.Id.ToString() };

@@ -54,7 +54,10 @@ namespace API.Controllers
         [HttpPost("applyScenario")]
         public IActionResult ApplyScenario([FromQuery] string id)
         {
-            IActionResult result = _scenarioService.ApplyScenario(id);
+            string userId = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            long authenticatedUserId = Convert.ToInt64(userId);
+
+            IActionResult result = _scenarioService.ApplyScenario(id, authenticatedUserId);
 
             return result;
         }
@@ -62,7 +65,10 @@ namespace API.Controllers
         [HttpPost("deleteScenario")]
         public IActionResult DeleteScenario([FromQuery] string id)
         {
-            IActionResult result = _scenarioService.DeleteScenario(id);
+            string userId = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            long authenticatedUserId = Convert.ToInt64(userId);
+
+            IActionResult result = _scenarioService.DeleteScenario(id, authenticatedUserId);
 
             return result;
         }
