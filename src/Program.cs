@@ -27,7 +27,7 @@ using (var context = new SwitchingManagerContext())
 {
     if (context.Database.EnsureCreated())
     {
-        context.Users.Add(new User { Username = "admin", Password = builder.Configuration["Admin:Password"], Role = RoleType.UniversalAdmin.ToString() });
+        context.Users.Add(new User { Username = "admin", Password = UserService.HashPassword(builder.Configuration["Admin:Password"]), Role = RoleType.UniversalAdmin.ToString() });
         context.SaveChanges();
     }
 }

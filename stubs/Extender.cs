@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using API.Services;
 using KVM.Protocol.Classes.Extender.Interface;
 using KVM.Protocol.Classes.Extender.UVX;
 using KVM.Protocol.Classes.Features;
@@ -176,7 +177,7 @@ namespace KVM.Protocol.Classes.Extender
         /// <summary>Logs a user of the permission system in on this extender</summary>
         public ServiceResult ExtenderLogin(string username, string password)
         {
-            var user = Authority.GetUsers().FirstOrDefault(x => x.Username == username && x.Password == password);
+            var user = Authority.GetUsers().FirstOrDefault(x => x.Username == username && UserService.VerifyPassword(x.Password, password));
             if (user == null)
             {
                 return new ServiceResult(ServiceResultType.BadRequest, "Wrong username or password");

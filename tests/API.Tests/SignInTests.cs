@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using Database;
 
 namespace API.Tests;
 
@@ -22,5 +23,30 @@ public class SignInTests(ApiFixture api)
     {
         Assert.Null(await api.SignIn("admin", "wrong"));
         Assert.Equal(HttpStatusCode.Unauthorized, (await api.Factory.CreateClient().GetAsync("/Extenders")).StatusCode);
+    }
+
+    [Fact]
+    public async Task PasswordsAreStoredHashedAndARowFromBeforeIsHashedAtSignIn()
+    {
+        string name = "hash-" + Guid.NewGuid();
+        Assert.Equal(HttpStatusCode.OK, (await api.Client.PostAsJsonAsync("/RoleBased/createuser", new { username = name, password = "pw1", role = "Viewer" })).StatusCode);
+        Assert.NotEqual("pw1", StoredPassword(name));
+        Assert.NotNull(await api.SignIn(name, "pw1"));
+        Assert.Null(await api.SignIn(name, StoredPassword(name)));
+
+        using (var db = new SwitchingManagerContext())
+        {
+            db.Users.Single(x => x.Username == name).Password = "plain";
+            db.SaveChanges();
+        }
+        Assert.NotNull(await api.SignIn(name, "plain"));
+        Assert.NotEqual("plain", StoredPassword(name));
+        Assert.NotNull(await api.SignIn(name, "plain"));
+    }
+
+    private static string StoredPassword(string username)
+    {
+        using var db = new SwitchingManagerContext();
+        return db.Users.Single(x => x.Username == username).Password;
     }
 }

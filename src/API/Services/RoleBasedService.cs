@@ -301,6 +301,7 @@ namespace API.Services
                 if (!exists)
                 {
                     Database.Model.User model = Mapper.Map<User, Database.Model.User>(user);
+                    model.Password = UserService.HashPassword(user.Password);
 
                     //include groups of requesting user with all allowed extenders
                     Database.Model.User parentuser = context.Users.Include(x => x.Groups).FirstOrDefault(x => x.Id == (ulong)RequestSenderUserID);
@@ -338,7 +339,7 @@ namespace API.Services
                 Database.Model.User model = context.Users.FirstOrDefault(x => x.Id == (ulong)user.Id);
                 if (user.Password != null && user.Password != string.Empty)
                 {
-                    model.Password = user.Password;
+                    model.Password = UserService.HashPassword(user.Password);
                 }
 
                 if (user.Role != null && user.Role != string.Empty)
