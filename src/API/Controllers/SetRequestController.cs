@@ -38,42 +38,42 @@ namespace API.Controllers
         }
 
         [HttpPost("set_request_login")]
-        public IActionResult SetRequestLogin([FromBody] SetRequest jsonElement)
+        public IActionResult SetRequestLogin([FromBody] SetRequest setRequest)
         {
-            IActionResult result = _setRequestService.SetRequestLogin(jsonElement);
+            IActionResult result = _setRequestService.SetRequestLogin(setRequest);
             
             return result;
         }
 
         [HttpPost("set_request_share_list")]
-        public IActionResult SetRequestShareList([FromBody] SetRequest jsonElement)
+        public IActionResult SetRequestShareList([FromBody] SetRequest setRequest)
         {
-            IActionResult result = _setRequestService.SetRequestShareList(jsonElement);
+            IActionResult result = _setRequestService.SetRequestShareList(setRequest);
 
             return result;
         }
 
         [HttpPost("set_request_setting")]
-        public IActionResult SetRequestSetting([FromBody] SetRequest jsonElement)
+        public IActionResult SetRequestSetting([FromBody] SetRequest setRequest)
         {
-            IActionResult result = _setRequestService.SetRequestSetting(jsonElement);
+            IActionResult result = _setRequestService.SetRequestSetting(setRequest);
             
             
             return result;
         }
 
         [HttpPost("set_request_mvc_setup")]
-        public IActionResult SetRequestMvcSetup([FromBody] SetRequest jsonElement) 
+        public IActionResult SetRequestMvcSetup([FromBody] SetRequest setRequest) 
         {
-            IActionResult result = _setRequestService.SetRequestMvcSetup(jsonElement);
+            IActionResult result = _setRequestService.SetRequestMvcSetup(setRequest);
             
             return result;
         }
 
         [HttpPost("set_request_mgs_setup")]
-        public IActionResult SetRequestMgsSetup([FromBody] SetRequest jsonElement)
+        public IActionResult SetRequestMgsSetup([FromBody] SetRequest setRequest)
         {
-            IActionResult result = _setRequestService.SetRequestMgsSetup(jsonElement);
+            IActionResult result = _setRequestService.SetRequestMgsSetup(setRequest);
 
             return result;
         }

@@ -21,53 +21,53 @@ namespace API.Controllers
         }
 
         [HttpPost("connections")]
-        public IActionResult Connections([FromBody] ConnectionsJson jsonElement)
+        public IActionResult Connections([FromBody] ConnectionsJson connections)
         {
-            IActionResult result = _switchingService.Connections(jsonElement, GetUserOfRequest(), GetUserRoleOfRequest());
+            IActionResult result = _switchingService.Connections(connections, GetUserOfRequest(), GetUserRoleOfRequest());
             
             return result;
         }
         
         [HttpPost("connections_crossover")]
-        public IActionResult ConnectionsCrossover([FromBody] ConnectionsJson jsonElement)
+        public IActionResult ConnectionsCrossover([FromBody] ConnectionsJson connections)
         {
-            IActionResult result = _switchingService.ConnectionsCrossover(jsonElement, GetUserOfRequest(), GetUserRoleOfRequest());
+            IActionResult result = _switchingService.ConnectionsCrossover(connections, GetUserOfRequest(), GetUserRoleOfRequest());
             
             return result;
         }
 
         [HttpPost("connectChannels")]
-        public IActionResult ConnectChannels([FromBody] ConnectChannelsJson jsonElement)
+        public IActionResult ConnectChannels([FromBody] ConnectChannelsJson connectChannels)
         {
             
-            IActionResult result = _switchingService.ConnectChannels(jsonElement);
+            IActionResult result = _switchingService.ConnectChannels(connectChannels);
             
             return result;
         }
 
         [HttpPost("connectVideoSharing")]
-        public IActionResult ConnectVideoSharing([FromBody] ConnectionsJson jsonElement)
+        public IActionResult ConnectVideoSharing([FromBody] ConnectionsJson connections)
         {
             
-            IActionResult result = _switchingService.ConnectVideoSharing(jsonElement, GetUserOfRequest(), GetUserRoleOfRequest());
+            IActionResult result = _switchingService.ConnectVideoSharing(connections, GetUserOfRequest(), GetUserRoleOfRequest());
             
             return result;
         }
         
         [HttpPost("mgs")]
-        public IActionResult Mgs([FromQuery] string mgsId, [FromQuery] string name, [FromBody] List<MgsVirtualMonitor> jsonElement)
+        public IActionResult Mgs([FromQuery] string mgsId, [FromQuery] string name, [FromBody] List<MgsVirtualMonitor> virtualMonitors)
         {
             IActionResult result;
-            result = _switchingService.Mgs(mgsId, name, jsonElement, GetUserOfRequest());
+            result = _switchingService.Mgs(mgsId, name, virtualMonitors, GetUserOfRequest());
             
 
             return result;
         }
 
         [HttpPost("disconnect")]
-        public IActionResult Disconnect([FromBody] ConnectionsJson jsonElement)
+        public IActionResult Disconnect([FromBody] ConnectionsJson connections)
         {
-            IActionResult result = _switchingService.Disconnect(jsonElement, GetUserOfRequest());
+            IActionResult result = _switchingService.Disconnect(connections, GetUserOfRequest());
 
             return result;
         }

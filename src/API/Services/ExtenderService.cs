@@ -791,9 +791,9 @@ namespace API.Services
                     }
 
                     List<string> extenderOfUser = new List<string>();
-                    foreach (var grpv in user.Groups)
+                    foreach (var userGroup in user.Groups)
                     {
-                        var groupId = grpv.Id;
+                        var groupId = userGroup.Id;
                         Group group = db.Groups.Include(x => x.Extenders).FirstOrDefault(x => x.Id == groupId);
                         if (group != null)
                         {

@@ -129,7 +129,7 @@ namespace API.Services
             using (var context = new SwitchingManagerContext())
             {
                 Database.Model.Group g = context.Groups.Include(x => x.Extenders).FirstOrDefault(x => x.Id == (ulong)groupID);
-                string s = "";
+                string assignedExtenders = "";
                 if (g != null)
                 {
                     foreach (var extenderID in extenderIDs)
@@ -138,11 +138,11 @@ namespace API.Services
                         if (e != null)
                         {
                             g.Extenders.Add(e);
-                            s += " " + e.Id;
+                            assignedExtenders += " " + e.Id;
                         }
                     }
                 }
-                _logger.Debug($"User: {username}, assigned the following Extenders: {s}, to Group: {g?.Name}");
+                _logger.Debug($"User: {username}, assigned the following Extenders: {assignedExtenders}, to Group: {g?.Name}");
                 context.SaveChanges();
             }
             var group = Authority.GetGroups().FirstOrDefault(x => x.Id == groupID);
@@ -165,7 +165,7 @@ namespace API.Services
             using (var context = new SwitchingManagerContext())
             {
                 Database.Model.Group g = context.Groups.Include(x => x.Extenders).FirstOrDefault(x => x.Id == (ulong)groupID);
-                string s = "";
+                string removedExtenders = "";
                 if (g != null)
                 {
                     foreach (var extenderID in extenderIDs)
@@ -174,10 +174,10 @@ namespace API.Services
                         if (e != null)
                         {
                             g.Extenders.Remove(e);
-                            s += " " + e.Id;
+                            removedExtenders += " " + e.Id;
                         }
                     }
-                    _logger.Debug($"User: {username}, removed the following Extenders: {s}, from Group: {g.Name}");
+                    _logger.Debug($"User: {username}, removed the following Extenders: {removedExtenders}, from Group: {g.Name}");
                     context.SaveChanges();
                 }
             }
@@ -197,8 +197,8 @@ namespace API.Services
             using (var context = new SwitchingManagerContext())
             {
                 Database.Model.Group g = context.Groups.Include(x => x.Users).FirstOrDefault(x => x.Id == (ulong)groupID);
-                string s = "";
-                string a = "";
+                string assignedUsers = "";
+                string groupName = "";
                 if (g == null)
                 {
                     return;
@@ -209,7 +209,7 @@ namespace API.Services
                     if (user != null)
                     {
                         g.Users.Add(user);
-                        s += " " + user.Username;
+                        assignedUsers += " " + user.Username;
                     }
 
                     var kvmuser = KVM.Protocol.PermissionSystem.User.GetById((int)userID);
@@ -217,17 +217,17 @@ namespace API.Services
                     if (kvmuser != null && group != null)
                     {
                         kvmuser.Groups.Add(group);
-                        a = group.Name;
+                        groupName = group.Name;
                     }
                 }
-                _logger.Debug($"User: {username}, assigned the following Users: {s} to Group: {a}");
+                _logger.Debug($"User: {username}, assigned the following Users: {assignedUsers} to Group: {groupName}");
                 context.SaveChanges();
             }
         }
 
         public void RemoveUsersFromGroup(List<long> userIDs, long groupID, string username)
         {
-            string s = "";
+            string removedUsers = "";
             using (var context = new SwitchingManagerContext())
             {
                 Database.Model.Group g = context.Groups.Include(x => x.Users).FirstOrDefault(x => x.Id == (ulong)groupID);
@@ -241,7 +241,7 @@ namespace API.Services
                     if (user != null)
                     {
                         g.Users.Remove(user);
-                        s += user.Username + " ";
+                        removedUsers += user.Username + " ";
                     }
                     var kvmuser = KVM.Protocol.PermissionSystem.User.GetById((int)userID);
                     var group = Authority.GetGroups().FirstOrDefault(x => x.Id == groupID);
@@ -250,7 +250,7 @@ namespace API.Services
                         kvmuser.Groups.Remove(group);
                     }
                 }
-                _logger.Debug($"User: {username}, removed Users from Group: {g.Name}, Users removed: {s}");
+                _logger.Debug($"User: {username}, removed Users from Group: {g.Name}, Users removed: {removedUsers}");
                 context.SaveChanges();
             }
         }

@@ -372,10 +372,10 @@ namespace API.Services
         {
             string preStr = "WebClient";
 
-            bool containsKey = false;
+            bool freeIdFound = false;
             int i = 1;
             string client = preStr + i;
-            while (!containsKey && i <= 100) //Limits number of web socket clients to 100
+            while (!freeIdFound && i <= 100) //Limits number of web socket clients to 100
             {
                 client = preStr + i;
                 if (_clients.ContainsKey(client))
@@ -385,7 +385,7 @@ namespace API.Services
                 }
                 else
                 {
-                    containsKey = true;
+                    freeIdFound = true;
                 }
             }
 
