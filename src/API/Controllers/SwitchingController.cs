@@ -57,8 +57,7 @@ namespace API.Controllers
         [HttpPost("mgs")]
         public IActionResult Mgs([FromQuery] string mgsId, [FromQuery] string name, [FromBody] List<MgsVirtualMonitor> virtualMonitors)
         {
-            IActionResult result;
-            result = _switchingService.Mgs(mgsId, name, virtualMonitors, GetUserOfRequest());
+            IActionResult result = _switchingService.Mgs(mgsId, name, virtualMonitors, GetUserOfRequest());
             
 
             return result;

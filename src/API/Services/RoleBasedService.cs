@@ -272,7 +272,7 @@ namespace API.Services
                         {
                             if (me != e)
                             {
-                                ret.Add((ulong)me.ExtenderID.Value);
+                                ret.Add(me.ExtenderID.Value);
                             }
                         }
                     }

@@ -237,21 +237,18 @@ namespace API.Services
             }
             else if (setRequest.Int != null)
             {
-                int valInt = Convert.ToInt32(setRequest.Int);
-                return valInt;
+                return Convert.ToInt32(setRequest.Int);
             }
             else if (setRequest.String != null)
             {
-                string valString = setRequest.String;
-                return valString;
+                return setRequest.String;
             }
             else if (setRequest.Array != null)
             {
-                string[] valArray = new string[]
+                return new string[]
                 {
                     setRequest.Array
                 };
-                return valArray;
             }
 
             return new StatusCodeResult(StatusCodes.Status500InternalServerError);

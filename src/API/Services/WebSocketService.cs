@@ -79,7 +79,7 @@ namespace API.Services
                 string id = GenerateId();
                 if (_clients.Count >= 100 || id == "-1")
                 {
-                    _logger.Info(string.Format("Too many web socket clients"));
+                    _logger.Info("Too many web socket clients");
                     return;
                 }
                 if (id == null || socket == null)
@@ -102,8 +102,7 @@ namespace API.Services
                         WebSocketReceiveResult result;
                         do
                         {
-                            WebSocketReceiveResult received = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None);
-                            result = received;
+                            result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None);
                             package.AddRange(new ArraySegment<byte>(buffer, 0, result.Count));
                         } while (!result.EndOfMessage);
 
