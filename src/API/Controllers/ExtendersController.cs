@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Claims;
 using System.Text.Json;
 using API.Helpers;
 using API.Interfaces;
@@ -35,7 +36,7 @@ namespace API.Controllers
         [HttpGet("getextendersforuser")]
         public IActionResult GetExtendersForUser()
         {
-            var id = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            var id = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
             var iId =Convert.ToInt64(id);
             IActionResult iar = _extenderService.GetExtendersForUser(iId);
             return iar;

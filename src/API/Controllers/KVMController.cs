@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
 using API.Interfaces;
+using System.Security.Claims;
 
 namespace API.Controllers
 {
@@ -13,7 +14,7 @@ namespace API.Controllers
         [ApiExplorerSettings(IgnoreApi = true)]
         public string getUserOfRequest()
         {
-            string id = this.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier").Value;
+            string id = this.User.FindFirst(ClaimTypes.NameIdentifier).Value;
             using (SwitchingManagerContext switchingManagerContext = new SwitchingManagerContext())
             {
                 foreach (User user in switchingManagerContext.Users)

@@ -1,4 +1,5 @@
 using System;
+using System.Security.Claims;
 using Database;
 using Database.Model;
 using log4net;
@@ -14,7 +15,7 @@ namespace API.Controllers
     {
         protected string GetUserOfRequest()
         {
-            string id = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier").Value;
+            string id = User.FindFirst(ClaimTypes.NameIdentifier).Value;
             using (SwitchingManagerContext switchingManagerContext = new SwitchingManagerContext())
             {
                 foreach (User user in switchingManagerContext.Users)
@@ -30,7 +31,7 @@ namespace API.Controllers
         
         protected RoleType GetUserRoleOfRequest()
         {
-            string id = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier").Value;
+            string id = User.FindFirst(ClaimTypes.NameIdentifier).Value;
             RoleType role = RoleType.Viewer;
              
             using (SwitchingManagerContext switchingManagerContext = new SwitchingManagerContext())

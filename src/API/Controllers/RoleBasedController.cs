@@ -1,11 +1,13 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Claims;
 using API.Interfaces;
 using API.Interfaces.RoleBased;
 using API.Models.Users;
 using API.Services.Payload;
 using AutoMapper;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
 
@@ -184,7 +186,7 @@ namespace API.Controllers
             {
                 return new ContentResult
                 {
-                    StatusCode = 405,
+                    StatusCode = StatusCodes.Status405MethodNotAllowed,
                     Content = "Not allowed to change role of: admin"
                 };
             }
@@ -239,7 +241,7 @@ namespace API.Controllers
             {
                 return new ContentResult
                 {
-                    StatusCode = 405,
+                    StatusCode = StatusCodes.Status405MethodNotAllowed,
                     Content = "Not allowed to delete the following user: admin"
                 };
             }
@@ -259,7 +261,7 @@ namespace API.Controllers
 
         private long GetRequestSenderUserID()
         {
-            string authenticatedUserId = ((System.Security.Claims.ClaimsIdentity)User.Identity).Claims.Where(c => c.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier").Select(c => c.Value).FirstOrDefault();
+            string authenticatedUserId = ((ClaimsIdentity)User.Identity).Claims.Where(c => c.Type == ClaimTypes.NameIdentifier).Select(c => c.Value).FirstOrDefault();
             long authenticateUserIdAsLong = 0;
             long.TryParse(authenticatedUserId, out authenticateUserIdAsLong);
             return authenticateUserIdAsLong;

@@ -2,6 +2,7 @@ using API.Interfaces;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System;
+using System.Security.Claims;
 
 namespace API.Controllers
 {
@@ -21,7 +22,7 @@ namespace API.Controllers
         [HttpGet("getScenarios")]
         public IActionResult GetAllScenarios()
         {
-            string id = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            string id = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
             long authenticatedUserId = Convert.ToInt64(id);
 
             IActionResult result = _scenarioService.GetAllScenarios(authenticatedUserId);
@@ -32,7 +33,7 @@ namespace API.Controllers
         [HttpPost("saveSubScenario")]
         public IActionResult SaveSubScenario(Models.JsonScenario jsonScenario)
         {
-            string id = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            string id = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
             long authenticatedUserId = Convert.ToInt64(id);
 
             IActionResult result = _scenarioService.SaveSubScenario(jsonScenario, authenticatedUserId);
@@ -43,7 +44,7 @@ namespace API.Controllers
         [HttpPost("saveActualScenario")]
         public IActionResult SaveActualScenario([FromQuery] string name)
         {
-            string id = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            string id = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
             long authenticatedUserId = Convert.ToInt64(id);
 
             IActionResult result = _scenarioService.SaveActualScenario(name, authenticatedUserId);
@@ -54,7 +55,7 @@ namespace API.Controllers
         [HttpPost("applyScenario")]
         public IActionResult ApplyScenario([FromQuery] string id)
         {
-            string userId = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            string userId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
             long authenticatedUserId = Convert.ToInt64(userId);
 
             IActionResult result = _scenarioService.ApplyScenario(id, authenticatedUserId);
@@ -65,7 +66,7 @@ namespace API.Controllers
         [HttpPost("deleteScenario")]
         public IActionResult DeleteScenario([FromQuery] string id)
         {
-            string userId = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            string userId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
             long authenticatedUserId = Convert.ToInt64(userId);
 
             IActionResult result = _scenarioService.DeleteScenario(id, authenticatedUserId);
