@@ -57,7 +57,7 @@ namespace API.Controllers
         }
         
         [HttpPost("getExtenderProperties")]
-        public IActionResult GetExtenderInfo([FromQuery] string id, [FromBody] List<string> propertyNames)
+        public IActionResult GetExtenderProperties([FromQuery] string id, [FromBody] List<string> propertyNames)
         {
             IActionResult iar = _extenderService.GetExtenderProperties(id, propertyNames);
             return iar;
