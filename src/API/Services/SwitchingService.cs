@@ -283,7 +283,7 @@ namespace API.Services
             return ChangeScalableConfiguration(extenderId, username, x => x.DeleteScalableConfiguration(index));
         }
 
-        private IActionResult ChangeScalableConfiguration(string extenderId, string username, Func<BaseKvmExtender, KVM.Protocol.Classes.ServiceResult> change)
+        private IActionResult ChangeScalableConfiguration(string extenderId, string username, Func<BaseKvmExtender, ServiceResult> change)
         {
             BaseKvmExtender extender = KvmHelpers.FindExtender(extenderId);
             if (extender == null)
