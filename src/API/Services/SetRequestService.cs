@@ -167,9 +167,9 @@ namespace API.Services
                     return new ConflictObjectResult("ApiAdvancedmode is disabled");
                 }
                 object validObject = GetValidObject(setRequest);
-                if (validObject is IActionResult)
+                if (validObject is IActionResult errorResult)
                 {
-                    return (IActionResult)validObject;
+                    return errorResult;
                 }
 
 
